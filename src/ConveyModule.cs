@@ -8,8 +8,6 @@ using System.IO.Ports;
 
 using PcapDotNet.Core;
 using PcapDotNet.Packets;
-using PcapDotNet.Packets.Ethernet;
-using PcapDotNet.Packets.Transport;
 
 using System.Collections.Concurrent;
 using ConveyMaintenance;

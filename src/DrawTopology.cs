@@ -1,5 +1,3 @@
-using PcapDotNet.Packets.Http;
-using PcapDotNet.Packets.Smtp;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -9,8 +7,6 @@ using System.Net.NetworkInformation;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
-using PcapDotNet.Packets.Sctp;
-using PcapDotNet.Packets.Icmp;
 using System.Diagnostics;
 using System.IO;
 
