@@ -185,7 +185,7 @@ namespace ConveyMaintenance
                     // resort it falls back to a bare file name, which is resolved through the
                     // working directory and the system search path.
                     startInfo.WorkingDirectory = System.IO.Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\Industrial Software\\EasyRoll\\");
-                    startInfo.FileName = startInfo.WorkingDirectory + Properties.Settings.Default.EasyRollname + ".exe";
+                    startInfo.FileName = startInfo.WorkingDirectory + "\\" + Properties.Settings.Default.EasyRollname + ".exe";
 
                     if (!System.IO.File.Exists(startInfo.FileName))
                     {
