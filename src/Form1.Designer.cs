@@ -80,6 +80,7 @@ namespace ConveyMaintenance
             this.Controls.Add(this.btnSettings);
             this.Name = "Form1";
             this.Text = "ConveyMaintenance";
+            this.Load += new System.EventHandler(this.Form1_Load);
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Form1_FormClosing);
             ((System.ComponentModel.ISupportInitialize)(this.trackBar)).EndInit();
             this.ResumeLayout(false);

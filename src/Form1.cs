@@ -1,5 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace ConveyMaintenance
@@ -28,6 +33,12 @@ namespace ConveyMaintenance
 
         public event Action PropertiesChanged;
 
+        /// <summary>
+        /// One Device a network interface that the setting NetInterfaces allows, each on its own tab.
+        /// </summary>
+        public SafeList<Device> devices = new SafeList<Device>();
+        static int iTransID;
+
         public Form1()
         {
             InitializeComponent();
@@ -37,6 +48,105 @@ namespace ConveyMaintenance
                 item.CheckedChanged += cmProperties_CheckedChanged;
                 cmPropertiesMenu.Items.Add(item);
             }
+        }
+
+        private void Form1_Load(object sender, EventArgs e)
+        {
+            string[] allowed = Properties.Settings.Default.NetInterfaces.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(n => n.Trim()).ToArray();
+            foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
+            {
+                if (allowed.Length > 0 && !allowed.Contains(ni.Name)) continue;
+                UnicastIPAddressInformation address = ni.GetIPProperties().UnicastAddresses.FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
+                if (address == null) continue;
+
+                byte[] ip = address.Address.GetAddressBytes(), mask = address.IPv4Mask.GetAddressBytes();
+                Device device = new Device(null);
+                device.ni = ni;
+                device.ip = address.Address.ToString();
+                device.broadcastAdr = new IPAddress(ip.Select((b, i) => (byte)(b | ~mask[i])).ToArray()).ToString();
+                device.SourceMAC = string.Join(":", ni.GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("X2")));
+                devices.Add(device);
+
+                TabPage tabPage = new TabPage(ni.Name + " " + device.ip) { AutoScroll = true };
+                tabControl.TabPages.Add(tabPage);
+                new Thread(() => Discover(device, tabPage)) { IsBackground = true }.Start();
+            }
+        }
+
+        /// <summary>
+        /// Pings every module on the device's interface, asks each one for its upstream neighbour,
+        /// then starts drawing and polling the tab.
+        /// </summary>
+        void Discover(Device device, TabPage tabPage)
+        {
+            try
+            {
+                UdpRequest ping = new UdpRequest((uint)Interlocked.Increment(ref iTransID), UDP_oper.PACKET_PING_ALL_REQUEST);
+                ping.wSourcePort = (ushort)UdpOperPort.Discovering;
+                foreach (byte[] answer in Request(device, device.broadcastAdr, ping, UDP_oper.PACKET_PING_RESPONSE, 16, new byte[0]))
+                {
+                    Module module = new Module(BitConverter.ToUInt32(answer, 5), BitConverter.ToUInt32(answer, 9), BitConverter.ToInt16(answer, 13));
+                    module.csIP = new IPAddress(module.dwIP).ToString();
+                    module.disPingData.bHW_SubType = answer[15];
+                    module.state = OPERATIONS.PING;
+                    device.topology.Add(new VisualModule(device, module, tabPage));
+                }
+
+                for (int i = 0; i < device.topology.Count; i++)
+                {
+                    VisualModule vm = device.topology[i];
+                    vm.node.state = OPERATIONS.GET_TOPOLOGY;
+                    UdpRequest request = new UdpRequest((uint)Interlocked.Increment(ref iTransID), UDP_oper.PACKET_GET_TOPOLOGY, false);
+                    request.wSourcePort = (ushort)UdpOperPort.GetTopology;
+                    byte[] answer = Request(device, vm.node.csIP, request, UDP_oper.PACKET_GET_TOPOLOGY_RESP, 13, BitConverter.GetBytes(vm.node.dwSerNo)).FirstOrDefault();
+                    if (answer == null)
+                    {
+                        Program._log("No topology answer from " + vm.node.csIP, LogLevel._ioWarning);
+                        continue;
+                    }
+                    uint upstream = BitConverter.ToUInt32(answer, 9);
+                    vm.parentVModule = device.topology.Find(v => v.node.dwSerNo == upstream);
+                    vm.bLinked_To_PC_switch = vm.node.bLinked_To_PC_switch = upstream == 0;
+                }
+                Program._log("Found " + device.topology.Count + " modules on " + device.ni.Name + " " + device.ip);
+
+                new DrawTopology(tabPage, device, trackBar, device.topology);
+            }
+            catch (Exception ex)
+            {
+                device.lastExceptionDesc = ex.Message;
+                Program._log("Discovery on " + device.ni.Name + " " + device.ip + " failed: " + ex.Message, LogLevel._ioError);
+            }
+        }
+
+        /// <summary>
+        /// Sends the request from the device's IP and the request's source port, and returns the
+        /// answers that match its oper and dwTransID: every one that comes within a short while, or
+        /// the first one.
+        /// </summary>
+        static List<byte[]> Request(Device device, string destIP, UdpRequest request, UDP_oper answerOper, int answerLength, byte[] arguments)
+        {
+            List<byte[]> answers = new List<byte[]>();
+            using (UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Parse(device.ip), request.wSourcePort)))
+            {
+                udp.EnableBroadcast = true;
+                udp.Client.ReceiveTimeout = 500;
+                byte[] data = new[] { (byte)request.oper }.Concat(BitConverter.GetBytes(request.dwTransID)).Concat(arguments).ToArray();
+                udp.Send(data, data.Length, destIP, request.wDestPort);
+                request.iTickSent = Environment.TickCount;
+                try
+                {
+                    while (request.bWaitForMultipleAnswers || answers.Count == 0)
+                    {
+                        IPEndPoint from = null;
+                        byte[] answer = udp.Receive(ref from);
+                        if (answer.Length >= answerLength && answer[0] == (byte)answerOper && BitConverter.ToUInt32(answer, 1) == request.dwTransID)
+                            answers.Add(answer);
+                    }
+                }
+                catch (SocketException) { }     // the wait timed out, or the module is unreachable
+            }
+            return answers;
         }
 
         private void btnSettings_Click(object sender, EventArgs e)

@@ -24,5 +24,21 @@ namespace ConveyMaintenance.Properties {
                 this["EasyRollname"] = value;
             }
         }
+        
+        /// <summary>
+        /// Names of the network interfaces to discover on, separated by commas; empty means every
+        /// interface with an IPv4 address.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string NetInterfaces {
+            get {
+                return ((string)(this["NetInterfaces"]));
+            }
+            set {
+                this["NetInterfaces"] = value;
+            }
+        }
     }
 }
