@@ -133,7 +133,6 @@ namespace ConveyMaintenance
                 udp.Client.ReceiveTimeout = 500;
                 byte[] data = new[] { (byte)request.oper }.Concat(BitConverter.GetBytes(request.dwTransID)).Concat(arguments).ToArray();
                 udp.Send(data, data.Length, destIP, request.wDestPort);
-                request.iTickSent = Environment.TickCount;
                 try
                 {
                     while (request.bWaitForMultipleAnswers || answers.Count == 0)
