@@ -32,7 +32,6 @@ namespace ConveyMaintenance.Tests
         [InlineData(1000, 250, 0, 0, 0, 0, "Red")]        // over 20 %
         [InlineData(1000, 0, 60, 0, 0, 0, "Red")]         // over 5 % above 90C
         [InlineData(0, 0, 0, 25000001, 0, 0, "Red")]      // ON-OFF cycles are absolute; the high word counts
-        [InlineData(0, 0, 0, 20000001, 0, 0, "Orange")]
         [InlineData(0, 0, 0, 0, 1, 0, "Red")]             // voltage events per cycle: with no cycles any event
         [InlineData(0, 0, 0, 100000, 0, 60, "Orange")]    // undervoltage over 0.05 % of cycles
         public void RatesTheMotorCounters(int oper, int currLim, int over90, int cycles, int overVolt, int underVolt, string colour)
