@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -68,6 +69,19 @@ namespace ConveyMaintenance.Tests
                 WaitUntil(() => m[1].readStruct.colorToUpdate == DrawTopology.colorNoProblem);
                 form.Invoke(new Action(() => menu.Items[8].PerformClick()));
                 Assert.True(Form1.cmProperties[8]);
+
+                // Double-clicking a module starts EasyRoll from its install folder with the module's IP.
+                string installDir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\Industrial Software\\EasyRoll\\";
+                Directory.CreateDirectory(installDir);
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EasyRoll.exe"), installDir + "EasyRoll.exe", true);
+                string easyRollOut = Path.Combine(Path.GetTempPath(), "EasyRoll.txt");
+                File.Delete(easyRollOut);
+                form.Invoke(new Action(() =>
+                {
+                    Cursor.Position = m[1].parent.PointToScreen(new System.Drawing.Point(m[1].rect.X + 20, m[1].rect.Y + 20));
+                    typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(m[1].parent, new object[] { EventArgs.Empty });
+                }));
+                WaitUntil(() => File.Exists(easyRollOut) && File.ReadAllText(easyRollOut).Trim() == "127.0.0.32");
 
                 standIn.Stop();
                 WaitUntil(() => m[0].readStruct.stateToplogy == StateTopology.ST_READNG_ERR);
