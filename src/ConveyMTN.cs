@@ -8,6 +8,7 @@ namespace ConveyMaintenance
     static class Program
     {
         private static long lLogFileLen = 0;
+        private static readonly object logLock = new object();
         /// <summary>
         /// Indexed by (int)LogLevel, so it must keep the enum's order and all 12 entries; a level
         /// with no string throws IndexOutOfRangeException in _log.
@@ -40,8 +41,11 @@ namespace ConveyMaintenance
 
             // Counts characters without the line break, so the file ends somewhat past 12,000,000
             // before rotation.
-            lLogFileLen                                 += strTrace.Length;
-            if (lLogFileLen > 12000000L) initLogs();
+            lock (logLock)
+            {
+                lLogFileLen                             += strTrace.Length;
+                if (lLogFileLen > 12000000L) initLogs();
+            }
         }
 
         public static void initLogs()               // 20171218 leave at most 2 backup files
@@ -49,6 +53,8 @@ namespace ConveyMaintenance
             try
             {
                 string strFilePath                  = System.IO.Path.GetTempPath();
+                // The current log is closed first, so that it can be moved.
+                System.Diagnostics.Trace.Close();
                 // Each step swallows its own failure, so a missing file does not stop the rest of
                 // the rotation.
                 try

@@ -31,6 +31,8 @@ namespace ConveyMaintenance.Tests
             // A line that takes the count past 12,000,000 characters rotates the log.
             Program._log(new string('x', 12000000), LogLevel.CRITICAL);
             Program._log("second line");
+            // Rotation closes the old log, so it can be moved again and nothing holds it open.
+            using (File.Open(LogFile("_OLD"), FileMode.Open, FileAccess.Read, FileShare.None)) { }
             Assert.Contains(Lines(LogFile("_OLD")), l => l.EndsWith("first line"));
             Assert.Contains(Lines(LogFile()), l => l.Contains("\tInfo\t") && l.EndsWith("\tsecond line"));
 
