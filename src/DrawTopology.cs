@@ -498,37 +498,38 @@ namespace ConveyMaintenance
 
             /// <summary>
             /// Polling loop for one tab. Each pass reads every module in order and then waits. The
-            /// loop continues by calling itself, until the tab's flag in bUpdateDict is false.
+            /// loop repeats until the tab's flag in bUpdateDict is false.
             /// </summary>
             private bool Do_Thread(SafeList<VisualModule> slVisualM, TabPage tab, ref bool bReadComplete)
             {
-                if (!bUpdateDict[tab]) return true;
-                DateTime n1 = DateTime.Now;
-                // The properties flag is captured before the pass, so a change that arrives during
-                // reading is handled on the next pass instead of being cleared unseen.
-                bool UpdateProp = bUpdateProperties;
-                for (int i = 0; i < slVisualM.Count; i++)
+                while (bUpdateDict[tab])
                 {
-                    VisualModule v = slVisualM[i];
-                    ReadReg(v);
-                }
-
-                bReadComplete = true;
-
-                if (UpdateProp)
-                {
-                    bUpdateProperties = false;
-                    tabControl.Invoke(new Action(() =>
+                    DateTime n1 = DateTime.Now;
+                    // The properties flag is captured before the pass, so a change that arrives during
+                    // reading is handled on the next pass instead of being cleared unseen.
+                    bool UpdateProp = bUpdateProperties;
+                    for (int i = 0; i < slVisualM.Count; i++)
                     {
-                        tabControl.Invalidate(true);                    
-                    }));
-                }
+                        VisualModule v = slVisualM[i];
+                        ReadReg(v);
+                    }
 
-                TimeSpan n2 = DateTime.Now - n1;
-                // A pass shorter than 2000 ms is followed by a full 2000 ms sleep. A longer pass
-                // goes straight into the next one.
-                if (n2.TotalMilliseconds < 2000) Thread.Sleep(2000);           
-                Do_Thread(slVisualM, tab, ref bReadComplete);
+                    bReadComplete = true;
+
+                    if (UpdateProp)
+                    {
+                        bUpdateProperties = false;
+                        tabControl.Invoke(new Action(() =>
+                        {
+                            tabControl.Invalidate(true);                    
+                        }));
+                    }
+
+                    TimeSpan n2 = DateTime.Now - n1;
+                    // A pass shorter than 2000 ms is followed by a full 2000 ms sleep. A longer pass
+                    // goes straight into the next one.
+                    if (n2.TotalMilliseconds < 2000) Thread.Sleep(2000);           
+                }
                 return true;
             }
 
