@@ -621,9 +621,10 @@ namespace ConveyMaintenance
 
                 vm.readStruct.stateToplogy = StateTopology.ST_READNG;
 
+                modbus m2 = null;
                 try
                 {                                        
-                    modbus m2 = new modbus(vm.node.csIP, 502);
+                    m2 = new modbus(vm.node.csIP, 502);
                     if (!m2.connected)
                     {
                         m2.ConnectSync(vm.node.csIP, 502);
@@ -686,6 +687,7 @@ namespace ConveyMaintenance
                 }
                 catch (Exception ex)
                 {
+                    if (m2 != null) m2.disconnect();
                     // An exception whose message contains "Disposed" ends this module's poll
                     // without marking an error.
                     if (ex.Message.Contains("Disposed"))
@@ -695,13 +697,14 @@ namespace ConveyMaintenance
                     return SetError(vm, "\nError in Modbus Read");           
                 }
 
+                modbus m3 = null;
                 try
                 {
                     #region Read Telnet
                     Thread.Sleep(10);
                     // The same modbus class is used on port 23 to send the characters "1" and "2".
                     // The replies are the port status of the left and right Ethernet ports.
-                    modbus m3 = new modbus(vm.node.csIP, 23);
+                    m3 = new modbus(vm.node.csIP, 23);
                     if (!m3.connected)
                     {
                         m3.ConnectSync(vm.node.csIP, 23);
@@ -718,6 +721,7 @@ namespace ConveyMaintenance
                 }
                 catch (Exception ex)
                 {
+                    if (m3 != null) m3.disconnect();
                     if (ex.Message.Contains("Disposed"))
                     {
                         return false;
