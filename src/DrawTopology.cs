@@ -756,7 +756,7 @@ namespace ConveyMaintenance
 
                     vm.readStruct.tooltipText += vm.readStruct.GetTelnetString("Left Ethernet Port: ", vm.readStruct.pt1);
 
-                    if (sensor_presence_R > 0 || vm.readStruct.moduleType == 2)
+                    if (sensor_presence_L > 0 || vm.readStruct.moduleType == 2)
                     {
                         // modulePosition 0 takes the arrived sensor from the same side. Any other
                         // value takes it from the opposite side.
