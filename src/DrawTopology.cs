@@ -237,7 +237,7 @@ namespace ConveyMaintenance
                 // stands out.
                 if (col == colorNoProblem && tabControl.SelectedIndex == e.Index) col = Color.White;
 
-                e.Graphics.FillRectangle(new SolidBrush(col), e.Bounds);
+                using (Brush backBrush = new SolidBrush(col)) e.Graphics.FillRectangle(backBrush, e.Bounds);
 
                 Rectangle r = e.Bounds;
                 r.Inflate(-3, -1);
@@ -246,6 +246,8 @@ namespace ConveyMaintenance
                 // The selected tab's text is drawn 1 point larger than the other tabs' text.
                 Font f = new Font(tabControl.Font.FontFamily, tabControl.SelectedIndex == e.Index ? tabControl.Font.Size : tabControl.Font.Size - 1f);
                 e.Graphics.DrawString(tabControl.TabPages[e.Index].Text, f, TextBrush, r);
+                TextBrush.Dispose();
+                f.Dispose();
 
                 if (slVisualM.Exists(t => t.readStruct != null && t.readStruct.bRealTimeErrorToUpdate))
                 {
@@ -264,8 +266,8 @@ namespace ConveyMaintenance
                 e.Graphics.TranslateTransform(tabPage.AutoScrollPosition.X, tabPage.AutoScrollPosition.Y);
                 e.Graphics.DrawImage(imgLaptop, 0, deltaY,  Module_Width + 15, Module_Width + 15);
 
-                Pen p1 = new Pen(new SolidBrush(colorText), 2.0f);
-                Pen p2 = new Pen(new SolidBrush(colorText), 2.0f);
+                Pen p1 = new Pen(colorText, 2.0f);
+                Pen p2 = new Pen(colorText, 2.0f);
                 p2.DashStyle = System.Drawing.Drawing2D.DashStyle.Dot;
 
                 int max_row = 0, max_col = 0;
@@ -292,6 +294,8 @@ namespace ConveyMaintenance
                     slVisualM[i].rect = new Rectangle(x_pos - 10, y_pos + deltaY- 4, Module_Width + 15, Module_Heigth + 9);
 
                     e.Graphics.DrawRectangle(penModuleColor, x_pos - 3 , y_pos + deltaY - 3, Module_Width + 6, Module_Heigth + 6);
+                    penModuleColor.Dispose();
+                    b.Dispose();
 
                     // The upper four bits of bHW_SubType select the module family and its icon.
                     // The full low byte selects variants within a family. Unknown families fall
@@ -320,7 +324,8 @@ namespace ConveyMaintenance
                     if ( slVisualM[i].readStruct != null && slVisualM[i].readStruct.bRealTimeErrorToUpdate) e.Graphics.DrawIcon(SystemIcons.Exclamation, new Rectangle(x_pos - 10, y_pos + deltaY - 2, Module_Heigth, Module_Heigth));
                     
 
-                    e.Graphics.DrawString(tooltipText, this.font, new SolidBrush(colorText), x_pos, y_pos + Module_Heigth + 4 + deltaY);
+                    using (Font textFont = this.font)
+                    using (Brush textBrush = new SolidBrush(colorText)) e.Graphics.DrawString(tooltipText, textFont, textBrush, x_pos, y_pos + Module_Heigth + 4 + deltaY);
 
 
                     // A module without a parent is linked to the laptop icon at the origin. The 12
@@ -377,6 +382,8 @@ namespace ConveyMaintenance
                         }
                     }
                 }
+                p1.Dispose();
+                p2.Dispose();
 
                 // The scrollable area covers the furthest column and row plus half a gap, so the
                 // last module stays reachable when scrolling.
