@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Linq;
 
 namespace ConveyMaintenance
 {
@@ -88,7 +89,9 @@ namespace ConveyMaintenance
 
         public string GetTelnetString(string port, ParceTelnet pt)
         {
-            if (pt == null)
+            // A reply without all six counters ("Err:", or none before the module fell silent)
+            // reads like no reply.
+            if (pt == null || !new byte[] { 0x02, 0x04, 0x05, 0x06, 0x07, 0x08 }.All(pt.parceDict.ContainsKey))
                 return port + "-";
 
             // Lost-packet counters are split into two groups, keys 0x02, 0x04, 0x05 and 0x08 into

@@ -78,6 +78,8 @@ namespace ConveyMaintenance.Tests
             Assert.Equal(DrawTopology.colorProblem, rs.colorTemp);
 
             Assert.Equal("Right: -", rs.GetTelnetString("Right: ", null));
+            // An "Err:" answer or none leaves the counters out, and reads like no reply.
+            Assert.Equal("Right: -", rs.GetTelnetString("Right: ", new ParceTelnet(Encoding.ASCII.GetBytes("Err: busy\r\n"))));
         }
 
         [Fact]
