@@ -118,12 +118,12 @@ namespace ConveyMaintenance
                 return "-\n";
 
             string s = GetAiSerial(mtrInfo);
-            long lOper = dwGet2Regs(mtrInfo, 8);
-            long lCurrLim = dwGet2Regs(mtrInfo, 10);
-            long lOver90 = dwGet2Regs(mtrInfo, 12);
-            long lOnOffCycles = dwGet2Regs(mtrInfo, 14);
-            long lOverVolt = dwGet2Regs(mtrInfo, 16);
-            long lUnderVolt = dwGet2Regs(mtrInfo, 18);
+            long lOper = dwGet2Regs(mtrInfo, (int)Register10000.OPERATING_TIME);
+            long lCurrLim = dwGet2Regs(mtrInfo, (int)Register10000.TIME_CURR_LIMIT);
+            long lOver90 = dwGet2Regs(mtrInfo, (int)Register10000.TIME_OVER_90);
+            long lOnOffCycles = dwGet2Regs(mtrInfo, (int)Register10000.ON_OFF_CYCLES);
+            long lOverVolt = dwGet2Regs(mtrInfo, (int)Register10000.OVERVOLTAGE_COUNT);
+            long lUnderVolt = dwGet2Regs(mtrInfo, (int)Register10000.UNDERVOLTAGE_COUNT);
 
             s += string.Format("Operating Time: {0} min\n", lOper);
             
