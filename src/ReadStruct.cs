@@ -62,12 +62,7 @@ namespace ConveyMaintenance
         }
         public bool UpdateScreen;
         public bool bRealTimeErrorToUpdate;
-        bool _bRealTimeError;
-        public bool bRealTimeError
-        {
-            get { return _bRealTimeError; }
-            set { _bRealTimeError = value; }
-        }
+        public bool bRealTimeError { get; set; }
 
         public string GetSensorDebaunceString(ushort sensorArrived, int reg)
         {
@@ -80,7 +75,7 @@ namespace ConveyMaintenance
             // Below 10 arrivals the debounce count is treated as 0, so the debounce colour stays
             // no problem. Above that, a debounce count over 5% of arrivals is a warning and over
             // 10% is a problem.
-            Color c = getColor((long)sensorArrived, iYellow_SENSOR_DEBOUNCE, iRed_SENSOR_DEBOUNCE, sensorArrived < 10 ? 0 : debounceCount[reg],
+            Color c = getColor(sensorArrived, iYellow_SENSOR_DEBOUNCE, iRed_SENSOR_DEBOUNCE, sensorArrived < 10 ? 0 : debounceCount[reg],
                                                          ref s, "Sensor Debounce: ", "\n ");
             colorTemp = Form1.cmProperties[2] ? c : colorTemp;
 
@@ -175,24 +170,24 @@ namespace ConveyMaintenance
         /// </summary>
         private int dwGet2Regs(ushort[] regsMap10000, int iReg)
         {
-            return (regsMap10000[(iReg + 1)] << 16) | regsMap10000[iReg];
+            return (regsMap10000[iReg + 1] << 16) | regsMap10000[iReg];
         }
 
         private string GetAiSerial(ushort[] regsMap10000)
         {
-            byte Month_MM = (byte)(regsMap10000[0] & (byte.MaxValue));
-            byte FNC1 = (byte)((regsMap10000[1] >> 8) & byte.MaxValue);
-            byte UC1 = (byte)((regsMap10000[2] >> 8) & byte.MaxValue);
-            byte SNType = (byte)((regsMap10000[2]) & byte.MaxValue);
-            byte UC2 = (byte)((regsMap10000[3] >> 8) & byte.MaxValue);
-            byte FNC2 = (byte)((regsMap10000[3]) & byte.MaxValue);
-            byte UC3 = (byte)((regsMap10000[4] >> 8) & byte.MaxValue);
-            byte UC4 = (byte)((regsMap10000[4]) & byte.MaxValue);
-            byte SC = (byte)((regsMap10000[5] >> 8) & byte.MaxValue);
-            byte YY = (byte)((regsMap10000[5]) & byte.MaxValue);
+            byte Month_MM = (byte)(regsMap10000[0] & 0xFF);
+            byte FNC1 = (byte)((regsMap10000[1] >> 8) & 0xFF);
+            byte UC1 = (byte)((regsMap10000[2] >> 8) & 0xFF);
+            byte SNType = (byte)(regsMap10000[2] & 0xFF);
+            byte UC2 = (byte)((regsMap10000[3] >> 8) & 0xFF);
+            byte FNC2 = (byte)(regsMap10000[3] & 0xFF);
+            byte UC3 = (byte)((regsMap10000[4] >> 8) & 0xFF);
+            byte UC4 = (byte)(regsMap10000[4] & 0xFF);
+            byte SC = (byte)((regsMap10000[5] >> 8) & 0xFF);
+            byte YY = (byte)(regsMap10000[5] & 0xFF);
             ushort ModelNum = regsMap10000[6];
-            byte PSUType = (byte)((regsMap10000[7] >> 8) & byte.MaxValue);
-            byte PSURevision = (byte)((regsMap10000[7]) & byte.MaxValue);
+            byte PSUType = (byte)((regsMap10000[7] >> 8) & 0xFF);
+            byte PSURevision = (byte)(regsMap10000[7] & 0xFF);
 
             string ManSN = "";
             // A model number of 0 means no identity, and an empty string is returned.
@@ -267,25 +262,25 @@ namespace ConveyMaintenance
         private string GetMTRErrString(ushort wMTRErr)
         {
             string errors = "";
-            if ((int)wMTRErr > 0)
+            if (wMTRErr > 0)
             {
-                if (((int)wMTRErr & 2048) != 0)
+                if ((wMTRErr & 2048) != 0)
                     errors = errors + "✓ Motor Connection Error\n";
-                if (((int)wMTRErr & 128) != 0)
+                if ((wMTRErr & 128) != 0)
                     errors = errors + "✓ Voltage drop (<18V)\n";
-                if (((int)wMTRErr & 1024) != 0)
+                if ((wMTRErr & 1024) != 0)
                     errors = errors + "✓ Motor short-circuit\n";
-                if (((int)wMTRErr & 512) != 0)
+                if ((wMTRErr & 512) != 0)
                     errors = errors + "✓ Over current\n";
-                if (((int)wMTRErr & 4096) != 0)
+                if ((wMTRErr & 4096) != 0)
                     errors = errors + "✓ Overload\n";
-                if (((int)wMTRErr & 8192) != 0)
+                if ((wMTRErr & 8192) != 0)
                     errors = errors + "✓ Motor stalled\n";
-                if (((int)wMTRErr & 16384) != 0)
+                if ((wMTRErr & 16384) != 0)
                     errors = errors + "✓ Motor Sensor Error\n";
-                if (((int)wMTRErr & 256) != 0)
+                if ((wMTRErr & 256) != 0)
                     errors = errors + "✓ Overheat\n";
-                if (((int)wMTRErr & 64) != 0)
+                if ((wMTRErr & 64) != 0)
                     errors = errors + "✓ Overvoltage(>30V)\n";
             }
             return errors;
