@@ -25,9 +25,8 @@ namespace ConveyMaintenance
 
             string tym                                  = string.Format("{0:d02}.{1:d02}.{2} {3:d02}:{4:d02}:{5:d02}.{6:d03}", nonUtcTime.Day, nonUtcTime.Month, nonUtcTime.Year, nonUtcTime.Hour, nonUtcTime.Minute, nonUtcTime.Second, nonUtcTime.Millisecond);
             System.Diagnostics.StackTrace stackTrace    = new System.Diagnostics.StackTrace(0, true);
-            System.Diagnostics.StackFrame stFrame       = new System.Diagnostics.StackFrame();
             // Frame 1 is the method that called _log.
-            stFrame                                     = stackTrace.GetFrame(1);
+            System.Diagnostics.StackFrame stFrame       = stackTrace.GetFrame(1);
 
             string fileName                             = System.IO.Path.GetFileName(stFrame.GetFileName());
             int    lineNumber                           = stFrame.GetFileLineNumber();

@@ -610,7 +610,7 @@ namespace ConveyMaintenance
                     // this call.
                     tabControl.Invoke(new Action(() => { vm.Invalidate(); }));
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }
@@ -809,7 +809,7 @@ namespace ConveyMaintenance
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                     return true;

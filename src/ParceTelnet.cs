@@ -64,9 +64,8 @@ namespace ConveyMaintenance
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex.Message;
             }
         }
         /// <summary>
