@@ -10,7 +10,6 @@ using PcapDotNet.Core;
 using PcapDotNet.Packets;
 
 using System.Collections.Concurrent;
-using ConveyMaintenance;
 using System.Collections;
 using System.Collections.ObjectModel;
 using System.Windows.Forms;

@@ -300,23 +300,23 @@ namespace ConveyMaintenance
                     // The upper four bits of bHW_SubType select the module family and its icon.
                     // The full low byte selects variants within a family. Unknown families fall
                     // back to the ERSC image.
-                    if ((slVisualM[i].node.disPingData.bHW_SubType & 240) == 0x00)
+                    if ((slVisualM[i].node.disPingData.bHW_SubType & 0xF0) == 0x00)
                     {
-                        if ( (slVisualM[i].node.disPingData.bHW_SubType & 255) == 4 ) img = imgZoneMax;
+                        if ( (slVisualM[i].node.disPingData.bHW_SubType & 0xFF) == 4 ) img = imgZoneMax;
                         else img = imgERSC;                    
                     }
-                    else if ((slVisualM[i].node.disPingData.bHW_SubType & 240) == 0x20) img = imgCNIP;
-                    else if ((slVisualM[i].node.disPingData.bHW_SubType & 240) == 0x30) img = imgDRC;
-                    else if ((slVisualM[i].node.disPingData.bHW_SubType & 240) == 0x90)
+                    else if ((slVisualM[i].node.disPingData.bHW_SubType & 0xF0) == 0x20) img = imgCNIP;
+                    else if ((slVisualM[i].node.disPingData.bHW_SubType & 0xF0) == 0x30) img = imgDRC;
+                    else if ((slVisualM[i].node.disPingData.bHW_SubType & 0xF0) == 0x90)
                     {
-                        switch(slVisualM[i].node.disPingData.bHW_SubType & 255)
+                        switch(slVisualM[i].node.disPingData.bHW_SubType & 0xFF)
                         {
                             case 0x96  : img = imgAi2; break; //L
                             case 0x97:  img = imgSEW; break; //SEW
                             default: img = imgAi; break;
                         }                        
                     }
-                    else if ((slVisualM[i].node.disPingData.bHW_SubType & 240) == 0xC0) img = (slVisualM[i].node.disPingData.bHW_SubType & 255) == 0xC7 ? imgSEW_IO :  imgCL_IO;
+                    else if ((slVisualM[i].node.disPingData.bHW_SubType & 0xF0) == 0xC0) img = (slVisualM[i].node.disPingData.bHW_SubType & 0xFF) == 0xC7 ? imgSEW_IO :  imgCL_IO;
                     else img = imgERSC;
 
                     e.Graphics.DrawImage(img, x_pos, y_pos + deltaY, Module_Width, Module_Heigth);
@@ -561,9 +561,7 @@ namespace ConveyMaintenance
                     // Only the bits in dmask decide whether a change needs a redraw. Registers
                     // that are not listed have mask 0, so they are stored but never trigger a
                     // redraw.
-                    int iMask = dmask.ContainsKey(r) ? dmask[r] : 0;
-
-                    UInt16 mask = (UInt16)iMask;                    
+                    UInt16 mask = dmask.ContainsKey(r) ? dmask[r] : (UInt16)0;
                     if ((pVAL[r] & mask) != (tempVAL[r - startAddress] & mask))
                     {
                         bUpdateScreen = true;
@@ -678,7 +676,7 @@ namespace ConveyMaintenance
 
                     vm.readStruct.Pin2 = vm.readStruct.pVAL[497];
 
-                    if ((vm.node.disPingData.bHW_SubType & 240) == 0x90)//IO-AI16
+                    if ((vm.node.disPingData.bHW_SubType & 0xF0) == 0x90)//IO-AI16
                     {
                         // Only modules in the 0x90 family get the extra motor info blocks. For
                         // other modules, mtrInfoL and mtrInfoR keep their previous values.
@@ -739,7 +737,7 @@ namespace ConveyMaintenance
                 vm.readStruct.bRealTimeError = false;
 
                 // Modules in the 0x20 and 0xC0 families get no detail text in the tooltip.
-                if ((vm.node.disPingData.bHW_SubType & 240) == 0x20 || (vm.node.disPingData.bHW_SubType & 240) == 0xC0)
+                if ((vm.node.disPingData.bHW_SubType & 0xF0) == 0x20 || (vm.node.disPingData.bHW_SubType & 0xF0) == 0xC0)
                 {
                     vm.readStruct.tooltipText = "\n ";
                 }
@@ -749,8 +747,8 @@ namespace ConveyMaintenance
 
                     // For subtype low byte 4, the left and right configuration registers are
                     // swapped before they are used as sensor presence.
-                    UInt16 sensor_presence_L = ((vm.node.disPingData.bHW_SubType & 255)) == 4 ? vm.readStruct.moduleCFGR : vm.readStruct.moduleCFGL;
-                    UInt16 sensor_presence_R = ((vm.node.disPingData.bHW_SubType & 255)) == 4 ? vm.readStruct.moduleCFGL : vm.readStruct.moduleCFGR;
+                    UInt16 sensor_presence_L = (vm.node.disPingData.bHW_SubType & 0xFF) == 4 ? vm.readStruct.moduleCFGR : vm.readStruct.moduleCFGL;
+                    UInt16 sensor_presence_R = (vm.node.disPingData.bHW_SubType & 0xFF) == 4 ? vm.readStruct.moduleCFGL : vm.readStruct.moduleCFGR;
 
                     // The left motor section is shown when a left sensor is present, for module
                     // type 2, or when the right presence value equals 4. The right section below
