@@ -511,7 +511,7 @@ namespace ConveyMaintenance
             {
                 while (bUpdateDict[tab])
                 {
-                    DateTime n1 = DateTime.Now;
+                    DateTime passStart = DateTime.Now;
                     // The properties flag is captured before the pass, so a change that arrives during
                     // reading is handled on the next pass instead of being cleared unseen.
                     bool UpdateProp = bUpdateProperties;
@@ -532,10 +532,10 @@ namespace ConveyMaintenance
                         }));
                     }
 
-                    TimeSpan n2 = DateTime.Now - n1;
+                    TimeSpan passTime = DateTime.Now - passStart;
                     // A pass shorter than 2000 ms is followed by a full 2000 ms sleep. A longer pass
                     // goes straight into the next one.
-                    if (n2.TotalMilliseconds < 2000) Thread.Sleep(2000);           
+                    if (passTime.TotalMilliseconds < 2000) Thread.Sleep(2000);           
                 }
                 return true;
             }

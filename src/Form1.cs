@@ -34,7 +34,7 @@ namespace ConveyMaintenance
         public event Action PropertiesChanged;
 
         /// <summary>
-        /// One Device a network interface that the setting NetInterfaces allows, each on its own tab.
+        /// One Device per network interface that the setting NetInterfaces allows, each on its own tab.
         /// </summary>
         public SafeList<Device> devices = new SafeList<Device>();
         static int iTransID;

@@ -155,10 +155,10 @@ namespace ConveyMaintenance
         /// lOper=1000 min and limits 0.1/0.2, lCurrLim=150 gives warning and 250 gives problem. The
         /// same "✓ " or "* " mark is added to the text.
         /// </summary>
-        private Color getColor(long value, double warning, double problem, long current, ref string text, string text1, string text2)
+        private Color getColor(long value, double warning, double problem, long current, ref string text, string label, string ending)
         {
             text += (value * problem < current ? "✓ " : (value * warning < current ? "* " : "")) +
-                    text1 + current + text2;
+                    label + current + ending;
 
             return value * problem < current ? DrawTopology.colorProblem : value*warning < current ? DrawTopology.colorWarning : DrawTopology.colorNoProblem;
         }
